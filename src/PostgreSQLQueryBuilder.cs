@@ -1,0 +1,536 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Npgsql;
+
+namespace BoldReports.Data.PostgreSQL
+{
+    public class PostgreSQLQueryBuilder
+    {
+        public string BuildQuery(QueryBuilderDesignInfo queryInfo, Command command)
+        {
+            string queryBuilder = string.Empty;
+            if (queryInfo.Expression != null && !string.IsNullOrEmpty(queryInfo.Expression.Name))
+            {
+                queryBuilder = BuildExp(queryInfo, queryInfo.Expression);
+            }
+            else if (queryInfo.Tables != null && queryInfo.Tables.Count > 0)
+            {
+                queryBuilder += "SELECT ";
+                var column = this.BuildSelectClause(queryInfo);
+                queryBuilder += column;
+                queryBuilder += this.BuildExpClause(queryInfo, column.Length > 0);
+                queryBuilder += " FROM " + BuildFromClause(queryInfo);
+                queryBuilder += BuildWhereClause(queryInfo);
+                queryBuilder += queryInfo.IsPreview ? "\nLIMIT 100" : "";
+            }
+            else if (queryInfo.StoredProcedure != null)
+            {
+                queryBuilder = this.BuildStoreProcedure(queryInfo.StoredProcedure, command.CommandType);
+            }
+
+            return queryBuilder;
+        }
+
+        public string BuildExp(QueryBuilderDesignInfo queryInfo, Expression expression)
+        {
+            string queryBuilder = string.Empty;
+            if (queryInfo.Tables != null && queryInfo.Tables.Count > 0)
+            {
+                queryBuilder = "SELECT ";
+                queryBuilder += "(" + this.BuildExpColumn(queryInfo, expression) + ")";
+                queryBuilder += " FROM " + BuildFromClause(queryInfo);
+                queryBuilder += "\nLIMIT 100";
+            }
+
+            return queryBuilder;
+        }
+
+        private string BuildExpColumn(QueryBuilderDesignInfo queryInfo, Expression exp)
+        {
+            string expString = exp.QueryExp;
+            string expName = exp.Name;
+            expString = GetHierarchyExp(expName, expString, queryInfo.Expressions);
+            ExpressionParser expressionParser = new ExpressionParser();
+            expString = expressionParser.ParseExpression(expString);
+            var errorList = expressionParser.GetParsorErrors();
+            if (errorList != null && errorList.Any())
+            {
+                throw new Exception(string.Join(",", errorList.ToArray()));
+            }
+
+            for (int i = 0; i < queryInfo.Tables.Count; i++)
+            {
+                var table = queryInfo.Tables[i];
+                for (int j = 0; j < table.Columns.Count; j++)
+                {
+                    var columnName = table.Columns[j];
+                    string exp1 = "[" + columnName.Name + "]";
+                    if (!string.IsNullOrEmpty(columnName.AliasName) && columnName.AliasName.Length > 0)
+                    {
+                        exp1 = "[" + columnName.Name + "(" + columnName.AliasName + ")]";
+                    }
+
+                    if (!string.IsNullOrEmpty(expString) && expString.IndexOf(exp1, StringComparison.OrdinalIgnoreCase)
+                        != -1)
+                    {
+                        string exp2 = "\"" + this.GetSchemaName(table.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(table.Name) + "\"" + "." + "\"" + EscapeIdentifier(columnName.Name) + "\"";
+                        expString = expString.Replace(exp1, exp2);
+                    }
+                }
+            }
+
+            return expString;
+        }
+
+        private string GetHierarchyExp(string name, string expression, List<Expression> expr)
+        {
+            if (expr != null && expr.Any())
+            {
+                for (int i = 0; i < expr.Count; i++)
+                {
+                    if (expr[i].Name != name)
+                    {
+                        string exp1 = "[" + expr[i].Name + "]";
+                        string exp2 = expr[i].QueryExp;
+                        if (expression.IndexOf(exp1, StringComparison.OrdinalIgnoreCase) != -1)
+                        {
+                            expression = expression.Replace(exp1, exp2);
+                            expression = GetHierarchyExp(name, expression, expr);
+                            return expression;
+                        }
+                    }
+                }
+            }
+
+            return expression;
+        }
+
+        public string BuildSelectClause(QueryBuilderDesignInfo queryInfo)
+        {
+            string column = string.Empty;
+            for (int i = 0; i < queryInfo.Tables.Count; i++)
+            {
+                var table = queryInfo.Tables[i];
+                for (int j = 0; j < table.Columns.Count; j++)
+                {
+                    var columnName = table.Columns[j];
+                    if (columnName.IsSelected)
+                    {
+                        string aliasName = string.Empty;
+                        if (!string.IsNullOrEmpty(columnName.AliasName) && columnName.AliasName.Length > 0)
+                        {
+                            aliasName = " AS " + "\"" + EscapeIdentifier(columnName.AliasName) + "\"";
+                        }
+
+                        column += (column.Length > 0 ? ",\n" : string.Empty) + GetAggregateField(
+                            "\"" + this.GetSchemaName(table.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(table.Name) + "\"" + "." + "\"" + EscapeIdentifier(columnName.Name) + "\"",
+                            columnName.AggregateType) + aliasName;
+                    }
+                }
+            }
+
+            return column;
+        }
+
+        public string BuildFromClause(QueryBuilderDesignInfo queryInfo)
+        {
+            string tableName = string.Empty;
+
+            if (queryInfo.Tables != null && queryInfo.Tables.Count == 1)
+            {
+                tableName = "\"" + this.GetSchemaName(queryInfo.Tables[0].TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(queryInfo.Tables[0].Name) + "\"";
+            }
+            else if (queryInfo.Tables != null && queryInfo.Tables.Count > 1 && queryInfo.Joins != null && queryInfo.Joins.Any())
+            {
+                HashSet<string> includeRelatedTables = new HashSet<string>();
+                HashSet<string> includeRelationKeys = new HashSet<string>();
+                int includedCount = 0;
+                int currentRelation = 0;
+                int prevIncludedCount = 0;
+
+                List<Join> joins = queryInfo.Joins.ConvertAll(t => t.Clone() as Join);
+
+                tableName += "\"" + this.GetSchemaName(queryInfo.Joins[0].LeftTableInfo) + "\"" + "." + "\"" + GetTableName(queryInfo.Joins[0].LeftTableInfo) + "\"";
+                includeRelatedTables.Add(GetTableName(queryInfo.Joins[0].LeftTableInfo));
+
+                while (includedCount < queryInfo.Joins.Count)
+                {
+                    string rTable = string.Empty;
+                    List<JoinField> joinField = new List<JoinField>();
+                    string relSchema = this.GetSchemaName(queryInfo.Joins[currentRelation].LeftTableInfo);
+                    string relTable = GetTableName(queryInfo.Joins[currentRelation].LeftTableInfo);
+                    string joinSchema = this.GetSchemaName(queryInfo.Joins[currentRelation].RightTableInfo);
+                    string joinTableName = GetTableName(queryInfo.Joins[currentRelation].RightTableInfo);
+                    if (includeRelatedTables.Contains(relTable) || includeRelatedTables.Contains(joinTableName))
+                    {
+                        if (!includeRelationKeys.Contains(queryInfo.Joins[currentRelation].RelationKey))
+                        {
+                            joinField = queryInfo.Joins[currentRelation].JoinFields;
+                            if (!includeRelatedTables.Contains(relTable))
+                            {
+                                rTable = "\"" + relSchema + "\"" + "." + "\"" + relTable + "\"";
+                                includeRelatedTables.Add(relTable);
+                            }
+                            else
+                            {
+                                rTable = "\"" + joinSchema + "\"" + "." + "\"" + joinTableName + "\"";
+                                includeRelatedTables.Add(joinTableName);
+                            }
+
+                            string joinCondition = string.Empty;
+                            for (int i = 0; i < joinField.Count; i++)
+                            {
+                                string leftField = "\"" + relSchema + "\"" + "." + "\"" + relTable + "\"" + "." + "\"" + EscapeIdentifier(joinField[i].LeftField) + "\"";
+                                string rightField = joinField[i].IsValueChecked ? "'" + EscapeLiteral(joinField[i].FieldValue) + "'" : "\"" + joinSchema + "\"" + "." + "\"" + joinTableName + "\"" + "." + "\"" + EscapeIdentifier(joinField[i].RightField) + "\"";
+                                joinCondition += (joinCondition.Length > 0 ? " AND " : "") + leftField + GetValidOperator(joinField[i].OperatorType) + rightField;
+                            }
+
+                            tableName += " " + GetJoinType(queryInfo.Joins[currentRelation].JoinType).ToUpper() + " JOIN " + rTable + " ON " + joinCondition;
+                            includeRelationKeys.Add(queryInfo.Joins[currentRelation].RelationKey);
+                            includedCount++;
+                        }
+                    }
+
+                    currentRelation++;
+
+                    if (currentRelation == queryInfo.Joins.Count)
+                    {
+                        currentRelation = 0;
+                        if (prevIncludedCount == includedCount)
+                        {
+                            break;
+                        }
+
+                        prevIncludedCount = includedCount;
+                    }
+                }
+            }
+
+            return tableName;
+        }
+
+        public string BuildExpClause(QueryBuilderDesignInfo queryInfo, bool isColumn)
+        {
+            string query = string.Empty;
+            if (queryInfo.Expressions != null && queryInfo.Expressions.Count > 0)
+            {
+                for (int i = 0; i < queryInfo.Expressions.Count; i++)
+                {
+                    string expName = queryInfo.Expressions[i].Name;
+                    string expString = BuildExpColumn(queryInfo, queryInfo.Expressions[i]);
+                    query += (query.Length > 0 ? ",\n" : "") + expString + " AS \"" + EscapeIdentifier(expName) + "\"";
+                }
+
+                if (query.Length > 0 & isColumn)
+                {
+                    query = ",\n" + query;
+                }
+            }
+
+            return query;
+        }
+
+        public string BuildWhereClause(QueryBuilderDesignInfo queryInfo)
+        {
+            string condition = string.Empty;
+            string whereClause = " WHERE  (";
+            if (queryInfo.Filters != null && queryInfo.Filters.Count > 0)
+            {
+                for (int i = 0; i < queryInfo.Filters.Count; i++)
+                {
+                    QueryFilter item = queryInfo.Filters[i];
+                    var conditionClause = !string.IsNullOrEmpty(queryInfo.Filters[i].Condition) && queryInfo.Filters[i].Condition.ToLower() == "or" ? " OR " : " AND ";
+                    if (item.DataType == "System.Int32" || item.DataType == "System.Int16" || item.DataType == "System.Int64" || item.DataType == "System.Double" || item.DataType == "System.Single" || item.DataType == "System.Decimal")
+                    {
+                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + BuildDataFilter(item);
+                    }
+                    else if (item.DataType == "System.Boolean")
+                    {
+                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildBoolFilter(item);
+                    }
+                    else if (item.DataType == "System.String")
+                    {
+                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildStringFilter(item);
+                    }
+                    else if (item.DataType == "System.Guid")
+                    {
+                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildGuidFilter(item);
+                    }
+                    else if (item.DataType == "System.DateTime" || item.DataType == "System.DateTimeOffset")
+                    {
+                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildDateFilter(item);
+                    }
+                }
+
+                condition += condition.Length > 0 ? ")" : string.Empty;
+            }
+
+            return condition;
+        }
+
+        public string BuildStoreProcedure(StoredProcedure procedure, CommandType commandType)
+        {
+            string query = string.Empty;
+            if (commandType == CommandType.StoredProcedure)
+            {
+                query = "CALL \"" + this.GetSchemaName(procedure.ProcedureInfo) + "\"" + ".\"" + GetTableName(procedure.ProcedureInfo) + "\"";
+                if (procedure.Parameters != null && procedure.Parameters.Count > 0)
+                {
+                    query += "(";
+                    for (int i = 0; i < procedure.Parameters.Count; i++)
+                    {
+                        SParameter parameter = procedure.Parameters[i];
+                        if (i != 0)
+                        {
+                            query += ",";
+                        }
+
+                        query += "'" + EscapeLiteral(parameter.Value) + "'";
+                    }
+
+                    query += ")";
+                }
+                else
+                {
+                    query += "()";
+                }
+            }
+            else
+            {
+                query = "\"" + this.GetSchemaName(procedure.ProcedureInfo) + "\"" + ".\"" + this.GetTableName(procedure.ProcedureInfo) + "\"";
+            }
+
+            return query;
+        }
+
+        private string GetSchemaName(List<TableInfo> tableInfo)
+        {
+            for (int i = 0; i < tableInfo.Count; i++)
+            {
+                if (tableInfo[i].SchemaTypes == SchemaTypes.SCHEMANAME)
+                {
+                    return EscapeIdentifier(tableInfo[i].Name);
+                }
+            }
+
+            return string.Empty;
+        }
+
+        private string GetAggregateField(string field, string aggregation)
+        {
+            string field1 = string.Empty;
+            switch (aggregation)
+            {
+                case "Sum":
+                    field1 = "SUM(" + field + ")";
+                    break;
+                case "Avg":
+                    field1 = "AVG(" + field + ")";
+                    break;
+                case "Min":
+                    field1 = "MIN(" + field + ")";
+                    break;
+                case "Max":
+                    field1 = "MAX(" + field + ")";
+                    break;
+                case "Count":
+                    field1 = "COUNT(" + field + ")";
+                    break;
+                case "StDev":
+                    field1 = "STDEV(" + field + ")";
+                    break;
+                case "StDevP":
+                    field1 = "STDEVP(" + field + ")";
+                    break;
+                case "Var":
+                    field1 = "VAR(" + field + ")";
+                    break;
+                case "VarP":
+                    field1 = "VARP(" + field + ")";
+                    break;
+                case "SumDistinct":
+                    field1 = "SUM(DISTINCT " + field + ")";
+                    break;
+                case "AvgDistinct":
+                    field1 = "AVG(DISTINCT " + field + ")";
+                    break;
+                case "MinDistinct":
+                    field1 = "MIN(DISTINCT " + field + ")";
+                    break;
+                case "MaxDistinct":
+                    field1 = "MAX(DISTINCT " + field + ")";
+                    break;
+                case "CountDistinct":
+                    field1 = "COUNT(DISTINCT " + field + ")";
+                    break;
+                default:
+                    field1 = field;
+                    break;
+            }
+
+            return field1;
+        }
+
+        private string GetJoinType(JoinType joinType)
+        {
+            if (joinType == JoinType.FullJoin)
+            {
+                return "Full Outer";
+            }
+            else if (joinType == JoinType.LeftJoin)
+            {
+                return "Left Outer";
+            }
+            else if (joinType == JoinType.RightJoin)
+            {
+                return "Right Outer";
+            }
+
+            return "Inner";
+        }
+
+        private string GetValidOperator(string operatorType)
+        {
+            HashSet<string> validOperators = new HashSet<string>() { "=", "!=", ">=", "<="
+            };
+
+            if (validOperators.Contains(operatorType))
+            {
+                return operatorType;
+            }
+
+            throw new Exception(string.Format("Invalid Operator Type: {0}", operatorType));
+        }
+
+        private string GetTableName(List<TableInfo> tableInfo)
+        {
+            for (int i = 0; i < tableInfo.Count; i++)
+            {
+                if (tableInfo[i].SchemaTypes == SchemaTypes.VIEWNAME || tableInfo[i].SchemaTypes == SchemaTypes.TABLENAME || tableInfo[i].SchemaTypes == SchemaTypes.CTE)
+                {
+                    return EscapeIdentifier(tableInfo[i].Name);
+                }
+            }
+
+            return string.Empty;
+        }
+
+        private static string EscapeIdentifier(string name)
+        {
+            return name == null ? string.Empty : name.Replace("\"", "\"\"");
+        }
+
+        private string EscapeLiteral(object value)
+        {
+            string text = Convert.ToString(value);
+            return text == null ? string.Empty : text.Replace("'", "''");
+        }
+
+        public string BuildDataFilter(QueryFilter filter)
+        {
+            object value1 = filter.Value.Value1 != null ? PostgreSQLHelper.converDataType(filter.DataType, filter.Value.Value1) : null;
+            object value2 = filter.Value.Value2 != null ? PostgreSQLHelper.converDataType(filter.DataType, filter.Value.Value2) : null;
+            object parameter1 = !filter.IsQueryParameter ? value1 : filter.ParameterName.Parameter1;
+            object parameter2 = !filter.IsQueryParameter ? value2 : filter.ParameterName.Parameter2;
+            object filterValue = filter.Operator == "Between" || filter.Operator == "Not Between" ? parameter1 + " AND " + parameter2 : parameter1;
+            string filterCondition = "(\"" + GetSchemaName(filter.TableInfo) + "\".\"" + GetTableName(filter.TableInfo) + "\".\"" + EscapeIdentifier(filter.Name) + "\"" + " " + filter.Operator + " " + filterValue + ")";
+            return filterCondition;
+        }
+
+        public string BuildStringFilter(QueryFilter filter)
+        {
+            string value = (string)filter.Value.Value1;
+            string filterValue = !filter.IsQueryParameter ? "'" + EscapeLiteral(value) + "'" : filter.ParameterName.Parameter1;
+            string filterName = this.GetSchemaName(filter.TableInfo) + "\"" + "." + "\"" + this.GetTableName(filter.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(filter.Name);
+            if (filter.Operator == "Starts With" || filter.Operator == "Ends With")
+            {
+                string filterCondition = filter.Operator == "Starts With" ? "LEFT(\"" + filterName + "\", LENGTH(" + filterValue + "))" : "RIGHT(RTRIM(\"" + filterName + "\"), LENGTH(" + filterValue + " ))";
+                return "((((CASE WHEN LENGTH( " + filterValue + " ) >= 0 THEN " + filterCondition + " ELSE NULL END) = " + filterValue + " ) AND (\"" + filterName + "\" <> '' )) AND (NOT(\"" + filterName + "\" IS NULL)))";
+            }
+            else if (filter.Operator == "Contains")
+            {
+                return "(((POSITION( " + filterValue + " IN \"" + filterName + "\") != 0) AND (\"" + filterName + "\" <> '' )) AND (NOT(\"" + filterName + "\" IS NULL)))";
+            }
+            else if (filter.Operator == "Not Contains")
+            {
+                return "((NOT(POSITION( " + filterValue + " IN \"" + filterName + "\") != 0) AND (\"" + filterName + "\" <> '' )) AND (NOT(\"" + filterName + "\" IS NULL)))";
+            }
+            else if (filter.Operator == "=")
+            {
+                return "(\"" + filterName + "\" " + filter.Operator + " " + filterValue + ")";
+            }
+
+            return string.Empty;
+        }
+
+        public string BuildGuidFilter(QueryFilter filter)
+        {
+            string value = (string)filter.Value?.Value1;
+            string filterName = "\"" + GetSchemaName(filter.TableInfo) + "\".\"" + this.GetTableName(filter.TableInfo) + "\".\"" + EscapeIdentifier(filter.Name) + "\"";
+            string filterValue = !filter.IsQueryParameter ? "'" + EscapeLiteral(value) + "'" : filter.ParameterName.Parameter1;
+            string exp = filterName + "::text";
+            switch (filter.Operator)
+            {
+                case "Starts With":
+                    return "( " + exp + " ILIKE " + filterValue + " || '%')";
+                case "Ends With":
+                    return "( " + exp + " ILIKE '%' || " + filterValue + ")";
+                case "Contains":
+                    return "( " + exp + " ILIKE '%' || " + filterValue + " || '%')";
+                case "Not Contains":
+                    return "( " + exp + " NOT ILIKE '%' || " + filterValue + " || '%')";
+                case "=":
+                    return "(" + filterName + " = " + filterValue + "::uuid)";
+                default:
+                    return string.Empty;
+            }
+        }
+
+        public string BuildDateFilter(QueryFilter filter)
+        {
+            object value1 = filter.Value.Value1 != null ? "'" + PostgreSQLHelper.converDataType(filter.DataType, filter.Value.Value1) + "'" : null;
+            object value2 = filter.Value.Value2 != null ? "'" + PostgreSQLHelper.converDataType(filter.DataType, filter.Value.Value2) + "'" : null;
+            object parameter1 = !filter.IsQueryParameter ? value1 : filter.ParameterName.Parameter1;
+            object parameter2 = !filter.IsQueryParameter ? value2 : filter.ParameterName.Parameter2;
+            object filterValue = filter.Operator == "Between" || filter.Operator == "Not Between" ? parameter1 + " AND " + parameter2 : parameter1;
+
+            string filterCondition = "(\"" + GetSchemaName(filter.TableInfo) + "\".\"" + GetTableName(filter.TableInfo) + "\".\"" + EscapeIdentifier(filter.Name) + "\"" + " " + filter.Operator + " " + filterValue + ")";
+            return filterCondition;
+        }
+
+        public string BuildBoolFilter(QueryFilter filter)
+        {
+            string value1 = filter.Value.Value1 != null ? filter.Value.Value1.ToString() : null;
+            string value2 = filter.Value.Value2 != null ? filter.Value.Value2.ToString() : null;
+            string filterValue1 = !filter.IsQueryParameter ? "'" + value1 + "'" : filter.ParameterName.Parameter1;
+            string filterValue2 = !filter.IsQueryParameter ? "'" + value2 + "'" : filter.ParameterName.Parameter2;
+            string filterName = this.GetSchemaName(filter.TableInfo) + "\"" + "." + "\"" + this.GetTableName(filter.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(filter.Name);
+            if (!string.IsNullOrEmpty(value1) && value1 == "NULL" && string.IsNullOrEmpty(value2))
+            {
+                return "(\"" + filterName + "\" IS NULL)";
+            }
+
+            if (string.IsNullOrEmpty(value2) && !string.IsNullOrEmpty(value1))
+            {
+                if (value1 == "True" || value1 == "False")
+                {
+                    return "(\"" + filterName + "\" " + (!filter.IsQueryParameter ? "IN (" + filterValue1 + "))" : " =  " + filter.ParameterName.Parameter1 + " )");
+                }
+            }
+            else if (!string.IsNullOrEmpty(value1) && value1 == "True" && !string.IsNullOrEmpty(value2) && value2 == "False")
+            {
+                return "(\"" + filterName + "\" IN ( " + filterValue1 + " , " + filterValue2 + " ))";
+            }
+            else if (!string.IsNullOrEmpty(value1) && value1 == "NULL" && !string.IsNullOrEmpty(value2))
+            {
+                if (value2 == "True" || value2 == "False")
+                {
+                    return "(\"" + filterName + "\" IS NULL or \"" + filterName + "\" " + (!filter.IsQueryParameter ? " IN (" + filterValue2 + "))" : " = " + filterValue2 + ")");
+                }
+            }
+
+            return string.Empty;
+        }
+    }
+}
