@@ -8,7 +8,6 @@ using System.Web;
 using Npgsql;
 using NpgsqlTypes;
 using BoldReports.RDL.DOM;
-using BoldReports.RDL.Internal;
 using BoldReports.Web;
 using System.Reflection;
 

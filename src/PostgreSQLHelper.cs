@@ -1,10 +1,8 @@
 using System;
 using Npgsql;
 using NpgsqlTypes;
-using BoldReports.Web.ReportViewer;
 using System.Data.Common;
 using BoldReports.Web.ReportDesigner;
-using BoldReports.Web.ReportDataRetriever;
 
 namespace BoldReports.Data.PostgreSQL
 {

@@ -1,5 +1,4 @@
 using BoldReports.RDL.Data;
-using BoldReports.Services.Util;
 using BoldReports.Web.ReportDesigner;
 using System.Collections.Generic;
 using System.Data;
