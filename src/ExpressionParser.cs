@@ -251,22 +251,24 @@ namespace BoldReports.Data.PostgreSQL
         }
 
         /// <summary>
-        /// Same scheme as ParseNumberExp for date functions, except that GetDateExp may reorder the
-        /// arguments or change the SQL name stored under the code.
+        /// Same scheme as ParseNumberExp for date functions, except that each call has its own code
+        /// and GetDateExp may reorder the arguments or change the SQL name stored under it.
         /// </summary>
         private string ParseDateTimeExp(string expression, string func)
         {
-            string expCode = this.GetExpCode();
             string funcName = this.TrimEnd(func, "(");
             int funcStart = 0;
             string exp = expression;
-            this.UpdateKeyVal(expCode, this.UpdateDateFuncName(funcName).ToUpper());
 
             do
             {
                 funcStart = exp.ToLower().LastIndexOf(func);
                 if (funcStart != -1)
                 {
+                    // Each call gets its own code, since datename may store a different SQL name
+                    // for each call.
+                    string expCode = this.GetExpCode();
+                    this.UpdateKeyVal(expCode, this.UpdateDateFuncName(funcName).ToUpper());
                     int startIndex = funcStart + func.Length;
                     int funcEnd = this.GetFunctionEndIndex(startIndex, exp);
                     List<string> parameters = this.GetParameters(exp, startIndex, funcEnd - startIndex - 1);
@@ -1144,9 +1146,9 @@ namespace BoldReports.Data.PostgreSQL
                                     }
                             }
 
-                            // Every datename call in the expression shares this code, so the name
-                            // set here is stored for all of them. An unsupported part keeps the
-                            // name already stored.
+                            // Each datename call has its own code, so the name set here is stored
+                            // for this call only. An unsupported part keeps the name already
+                            // stored.
                             this.revfnctions[expCode] = string.IsNullOrEmpty(expVal) ? this.revfnctions[expCode] : expVal;
                         }
                         else

@@ -173,16 +173,15 @@ namespace BoldReports.Data.PostgreSQL
         public static Tuple<string, bool> AddLimitClause(string query, int limit)
         {
             // The pattern matches "LIMIT n" anywhere in the text, including inside subqueries or
-            // string literals, and every match is replaced with the same limit.
+            // string literals; such a query is left as written.
             Regex regex = new Regex(@"(LIMIT\s+\d+)", RegexOptions.IgnoreCase);
 
-            // Both branches set the flag to true, so a caller testing the flag always takes the
-            // limited path.
+            // The flag is false when the query already has a limit, so the caller runs it as
+            // written and caps the rows while reading.
             bool isLimit = false;
             if (regex.IsMatch(query))
             {
-                query = regex.Replace(query, $"LIMIT {limit}");
-                isLimit = true;
+                isLimit = false;
             }
             else
             {
@@ -358,12 +357,15 @@ namespace BoldReports.Data.PostgreSQL
                         // "@".
                         var parameterName = para.Name?.StartsWith("@") ?? false ? para.Name : "@" + para.Name;
                         // A value that is the literal text "NULL" skips type conversion and is
-                        // passed on as that string, not as a database null.
-                        var paramValue = para.DataType != null && para.Value != null && para.Value.ToString() != "NULL" ?
+                        // passed on as a database null.
+                        var paramValue = para.Value?.ToString() == "NULL" ? DBNull.Value : para.DataType != null && para.Value != null ?
                                                                      PostgreSQLHelper.converDataType(para.DataType, para.Value) : para.Value;
                         if (paramValue == null || paramValue is DBNull)
                         {
-                            command.Parameters.AddWithValue(parameterName, DBNull.Value);
+                            NpgsqlParameter nullParameter = command.Parameters.AddWithValue(parameterName, DBNull.Value);
+                            // The null takes the type the parameter names (System.Boolean gives
+                            // Boolean), so the server knows it where the query alone does not.
+                            if (Enum.TryParse(para.DataType?.Replace("System.", string.Empty), out DbType dbType)) nullParameter.DbType = dbType;
                         }
                         else if (paramValue is Guid)
                         {
@@ -575,9 +577,25 @@ namespace BoldReports.Data.PostgreSQL
             try
             {
                 error = string.Empty;
-                // No relations are ever detected, so this always returns an empty list with an
-                // empty error.
-                return new List<Joiner>();
+                // One joiner per pair of given tables that a foreign key relates, from the
+                // referencing table to the referenced one.
+                using (SSHConnection sshConnection = new SSHConnection(ConnectionProperties.SSHConnectionSettings, GetHostDetails(ConnectionProperties.ConnectionString)))
+                {
+                    using (NpgsqlConnection npgSqlConnection = new NpgsqlConnection(GetConnectionString(sshConnection)))
+                    {
+                        foreach (DataRow row in this.SchemaHelper.GetForeignKeySchema(npgSqlConnection, string.Empty, string.Empty, this).Rows)
+                        {
+                            string leftTable = row["Table_Name"].ToString();
+                            string rightTable = row["Table_Rname"].ToString();
+                            if (tableNames.Contains(leftTable) && tableNames.Contains(rightTable) && !joiners.Any(joiner => joiner.LeftTable == leftTable && joiner.RightTable == rightTable))
+                            {
+                                joiners.Add(new Joiner { LeftTable = leftTable, RightTable = rightTable });
+                            }
+                        }
+                    }
+                }
+
+                return joiners;
             }
             catch (Exception exception)
             {
@@ -665,14 +683,11 @@ namespace BoldReports.Data.PostgreSQL
                 {
                     string tableName = tableNames[Count];
                     //To check if the table exists in dependent table
-                    bool isMatch = false;
+                    bool isMatch = removingTable == tableName;
                     for (int matchCount = 0; matchCount < dependentJoiners.Count; matchCount++)
                     {
-                        // The removing-table check sits inside the join loop, so with no joins
-                        // left the removed table itself can be listed as independent.
                         if (dependentJoiners[matchCount].LeftTable == tableName ||
-                            dependentJoiners[matchCount].RightTable == tableName ||
-                            removingTable == tableName)
+                            dependentJoiners[matchCount].RightTable == tableName)
                         {
                             isMatch = true;
                             break;
@@ -939,10 +954,8 @@ namespace BoldReports.Data.PostgreSQL
             int _dataFetchLimitPerBatch = 100;
             if (CustomProperties != null && CustomProperties.TryGetValue("DataFetchLimitPerBatch", out object fetchLimit))
             {
-                // If the property exists but does not parse, TryParse sets the value to 0 instead
-                // of keeping the default 100.
-                int.TryParse(fetchLimit?.ToString(), out _dataFetchLimitPerBatch);
-                return _dataFetchLimitPerBatch;
+                // A value that does not parse keeps the default 100.
+                return int.TryParse(fetchLimit?.ToString(), out int parsedLimit) ? parsedLimit : _dataFetchLimitPerBatch;
             }
             return _dataFetchLimitPerBatch;
         }
@@ -1067,7 +1080,7 @@ namespace BoldReports.Data.PostgreSQL
                         {
                             // "FetchLimit" is a token that AddRowNumberClause later replaces with
                             // LIMIT and OFFSET for batched reads.
-                            combinedQuery += "SELECT * FROM AggregatedDataWithRanks ORDER BY NULL FetchLimit";
+                            combinedQuery += "SELECT * FROM AggregatedDataWithRanks ORDER BY row_number FetchLimit";
                         }
                     }
                     else
@@ -1075,7 +1088,7 @@ namespace BoldReports.Data.PostgreSQL
                         combinedQuery = baseDataCTE + ", BaseDataWithRowNumbers AS (SELECT BaseData.*, " + GenerateRowNumberQuery(queryBuilderModel) + " FROM BaseData)";
                         if (!queryBuilderModel.ToggleInformation.HasToggle)
                         {
-                            combinedQuery += "SELECT * FROM BaseDataWithRowNumbers ORDER BY NULL FetchLimit";
+                            combinedQuery += "SELECT * FROM BaseDataWithRowNumbers ORDER BY row_number FetchLimit";
                         }
                     }
                 }
@@ -1277,16 +1290,15 @@ namespace BoldReports.Data.PostgreSQL
                 // Parent group partition
                 if (!string.IsNullOrEmpty(parentGroupNames))
                 {
-                    // The parent aggregation partitions by the aggregated field itself, not by the
-                    // group fields, and its alias starts with the parent group names joined by
-                    // underscores.
-                    partitionClauses.Add($"{aggregationFormat} OVER (PARTITION BY {aggregationField.FieldName}) AS {parentGroupNames.Replace(',', '_')}_{aggregationField.FieldName}_{aggregationField.AggregationType}");
+                    // The parent aggregation partitions by the parent group fields, and its alias
+                    // starts with the parent group names joined by underscores.
+                    partitionClauses.Add($"{aggregationFormat} OVER (PARTITION BY {parentGroupFields}) AS {parentGroupNames.Replace(',', '_')}_{aggregationField.FieldName}_{aggregationField.AggregationType}");
                 }
 
                 // Child group partition
                 if (!string.IsNullOrEmpty(childGroupFields))
                 {
-                    partitionClauses.Add($"{aggregationFormat} OVER (PARTITION BY {childGroupFields}) AS {childGroupFields.Replace(',', '_')}_{aggregationField.FieldName}_{aggregationField.AggregationType}");
+                    partitionClauses.Add($"{aggregationFormat} OVER (PARTITION BY {groupByFields}) AS {childGroupFields.Replace(',', '_')}_{aggregationField.FieldName}_{aggregationField.AggregationType}");
                 }
 
                 // Overall aggregation

@@ -294,7 +294,7 @@ namespace BoldReports.Data.PostgreSQL
         {
             var data = new List<SchemaData>();
             // Both the schema and the table name are quote-doubled for the DataTable filter. Rows
-            // keep the order of the query, which sorts by table name only.
+            // keep the order of the query, which sorts by table name and ordinal position.
             foreach (var row in schema["Columns"].Select(string.Format("Table_Schema ='{0}' and Table_Name ='{1}'", schemaname.Replace("'", "''"), tablename.Replace("'", "''"))))
             {
                 var item = new SchemaData();
@@ -583,12 +583,11 @@ namespace BoldReports.Data.PostgreSQL
                 ["@schema"] = schema
             };
 
-            // This always filters by schema, so an empty schema matches only views whose schema
-            // name is empty.
-            var query = "SELECT TABLE_SCHEMA AS Table_Schema, TABLE_NAME AS Table_Name, 'VIEW' AS Table_Type FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'VIEW' AND Table_Schema = @schema";
+            // As with tables, the schema condition applies only when a schema is given.
+            var query = "SELECT TABLE_SCHEMA AS Table_Schema, TABLE_NAME AS Table_Name, 'VIEW' AS Table_Type FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'VIEW'" + (string.IsNullOrEmpty(schema) ? string.Empty : " AND Table_Schema = @schema");
 
 			// Redshift does not have pg_matviews; skip materialized views for Redshift
-			string viewQuery = IsRedShiftConnector(extension) ? string.Empty : " UNION ALL SELECT schemaname AS Table_Schema, matviewname AS Table_Name, 'M_VIEW' AS Table_Type FROM pg_matviews WHERE schemaname = @schema";
+			string viewQuery = IsRedShiftConnector(extension) ? string.Empty : " UNION ALL SELECT schemaname AS Table_Schema, matviewname AS Table_Name, 'M_VIEW' AS Table_Type FROM pg_matviews" + (string.IsNullOrEmpty(schema) ? string.Empty : " WHERE schemaname = @schema");
 
 			query = query + viewQuery;
             query = query + " ORDER BY Table_Name ASC;";
@@ -649,7 +648,7 @@ namespace BoldReports.Data.PostgreSQL
 
             // The ORDER BY is added after the UNION ALL, so it sorts the combined rows.
             query = query + viewQuery;
-            query = query + " ORDER BY Table_Name ASC;";
+            query = query + " ORDER BY Table_Name ASC, Ordinal_Position ASC;";
             return query;
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using BoldReports.Data;
+using BoldReports.Data.PostgreSQL;
 using Xunit;
 
 namespace Tests
@@ -60,6 +61,28 @@ namespace Tests
         }
 
         [Fact]
+        public void GetData_SendsTheTextNullAsADatabaseNull()
+        {
+            var extension = Server.Extension();
+            extension.Command.Text = "select id from sales.customers where (@vip is null or vip = @vip) order by id";
+            extension.Command.Parameters = new List<CommandParameter> { new CommandParameter { Name = "vip", Value = "NULL", DataType = "System.Boolean" } };
+            var table = (DataTable)extension.GetData(out string error);
+            Assert.Equal(string.Empty, error);
+            Assert.Equal(3, table.Rows.Count);
+        }
+
+        [Fact]
+        public void GetData_KeepsALimitTheUserWrote()
+        {
+            Assert.Equal(Tuple.Create("select 1 limit 5", false), PostgreSQLData.AddLimitClause("select 1 limit 5", 101));
+            var extension = Server.Extension();
+            extension.CustomProperties["FetchLimit"] = "100";
+            extension.Command.Text = "select id from sales.orders order by id limit 2";
+            var table = (DataTable)extension.GetData(out string error);
+            Assert.Equal(new[] { 1, 2 }, table.Rows.Cast<DataRow>().Select(r => (int)r["id"]));
+        }
+
+        [Fact]
         public void GetData_ReturnsNullAndTheErrorForBadSql()
         {
             var logger = new Logger();
@@ -109,6 +132,50 @@ namespace Tests
             var table = (DataTable)extension.GetDataOnDemand(out string error, 0, 10);
             Assert.Equal(string.Empty, error);
             Assert.Equal(new[] { "Canada:105.25", "France:30.50" }, table.Rows.Cast<DataRow>().Select(r => r["country"] + ":" + r["sumofamount"]));
+        }
+
+        private static List<string> Batch(PostgreSQLData extension, long start, long rows, params string[] columns)
+        {
+            var table = (DataTable)extension.GetDataOnDemand(out string error, start, rows);
+            Assert.True(error == string.Empty, error);
+            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", columns.Select(c => r[c]))).ToList();
+        }
+
+        [Fact]
+        public void GenerateQuery_TableModel_BatchesNeitherOverlapNorSkipRows()
+        {
+            var extension = Server.Extension();
+            extension.Command.Text = extension.GenerateQuery(new QueryBuilderModel { Query = "select id from sales.orders", ToggleInformation = new ToggleInformation() });
+            Assert.Equal(new[] { "1", "2", "3", "4" }, Batch(extension, 0, 2, "id").Concat(Batch(extension, 2, 2, "id")).OrderBy(id => id));
+        }
+
+        [Fact]
+        public void GenerateQuery_AggregatesPartitionByTheParentAndChildGroups()
+        {
+            var extension = Server.Extension();
+            extension.Command.Text = extension.GenerateQuery(new QueryBuilderModel
+            {
+                Query = "select c.country, c.city, o.amount from sales.orders o join sales.customers c on c.id = o.customer_id",
+                ToggleInformation = new ToggleInformation(),
+                GroupExpressions = new List<GroupExpression>
+                {
+                    new GroupExpression { GroupName = "Country", GroupFieldName = "country" },
+                    new GroupExpression { GroupName = "City", GroupFieldName = "city", IsChildGroup = true },
+                },
+                AggregationFields = new List<AggregationField> { new AggregationField { FieldName = "amount", AggregationType = AggregationType.Sum } },
+            });
+            Assert.Equal(
+                new[] { "Canada|Paris|105.25|5.25", "Canada|Toronto|105.25|100.00", "France|Paris|30.50|30.50", "France|Paris|30.50|30.50" },
+                Batch(extension, 0, 10, "country", "city", "country_amount_sum", "city_amount_sum"));
+        }
+
+        [Fact]
+        public void GetDataOnDemand_KeepsTheDefaultBatchForAnUnparsableLimit()
+        {
+            var extension = Server.Extension();
+            extension.CustomProperties["DataFetchLimitPerBatch"] = "many";
+            extension.Command.Text = extension.GenerateQuery(new QueryBuilderModel { Query = "select id from sales.orders", ToggleInformation = new ToggleInformation() });
+            Assert.Equal(4, Batch(extension, 0, 0, "id").Count);
         }
     }
 }

@@ -123,6 +123,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ValidateAutoJoin_JoinsTheGivenTablesByTheirForeignKeys()
+        {
+            var extension = Server.Extension();
+            var joiners = extension.ValidateAutoJoin(new List<string> { "customers", "vip_customers", "orders" }, out string error);
+            Assert.Equal(string.Empty, error);
+            Joiner joiner = Assert.Single(joiners);
+            Assert.Equal(("orders", "customers"), (joiner.LeftTable, joiner.RightTable));
+            Assert.Empty(extension.ValidateAutoJoin(new List<string> { "orders", "vip_customers" }, out error));
+        }
+
+        [Fact]
         public void ValidateTableRelations_ReturnsTheJoinCutOffFromTheChain()
         {
             var joins = new List<Joiner>
@@ -150,6 +161,19 @@ namespace Tests
             Assert.Equal(string.Empty, error);
             Assert.Equal(new[] { "d" }, removed.DependentTables);
             Assert.Same(joins[0], Assert.Single(removed.Joins));
+        }
+
+        [Fact]
+        public void RemoveQueryTable_WithNoJoinLeft_DoesNotListTheRemovedTable()
+        {
+            var joins = new List<Joiner>
+            {
+                new Joiner { LeftTable = "a", RightTable = "b" },
+                new Joiner { LeftTable = "b", RightTable = "c" },
+            };
+            var removed = Server.Extension().RemoveQueryTable(new QueryJoinerInfo { TableName = "b", TableNames = new List<string> { "a", "b", "c" }, Joins = joins }, out string error);
+            Assert.Equal(new[] { "a" }, removed.DependentTables);
+            Assert.Empty(removed.Joins);
         }
     }
 }

@@ -41,6 +41,7 @@ namespace Tests
             Assert.Equal("2024", Evaluate("datepart('year', date '2024-03-10')"));
             Assert.Equal("2024|3|10", Evaluate("concat(year(date '2024-03-10'), '|', month(date '2024-03-10'), '|', day(date '2024-03-10'))"));
             Assert.Equal("march", Evaluate("datename('month', date '2024-03-10')").Trim());
+            Assert.Equal("march2024", Evaluate("concat(datename('month', date '2024-03-10'), datename('year', date '2024-03-10'))").Replace(" ", string.Empty));
             Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), Evaluate("today()"));
             Assert.Equal("true", Evaluate("if(now() > date '2024-01-01', 'true', 'false')"));
             Assert.Equal(new[] { "The provided DatePart is not supported" }, Errors("datepart('week', [d])"));

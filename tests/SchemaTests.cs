@@ -45,6 +45,25 @@ namespace Tests
         }
 
         [Fact]
+        public void GetDataSourceSchema_WithNoInfo_ListsViewsAndMaterializedViews()
+        {
+            SchemaData views = Child(Child(Server.Extension().GetDataSourceSchema(null, out string error), "sales"), "Views");
+            Assert.Equal(new[] { "order_totals", "vip_customers" }, views.Data.Select(v => v.Name));
+            Assert.Equal(new[] { "customer_id", "total" }, Child(views, "order_totals").Data.Select(c => c.Name));
+        }
+
+        [Fact]
+        public void Columns_ComeInTheirTableOrder()
+        {
+            var extension = Server.Extension();
+            var expected = new[] { "id", "customer_id", "amount", "placed", "note" };
+            SchemaData tree = extension.GetDataSourceSchema(null, out string error);
+            Assert.Equal(expected, Child(Child(Child(tree, "sales"), "Tables"), "orders").Data.Select(c => c.Name));
+            var columns = extension.GetTableColumns(new List<SchemaDataInfo> { Info(SchemaTypes.Table, "RootSchema", "sales", "TableName", "orders", "UniquePath", "orders") }, out error);
+            Assert.Equal(expected, columns["orders"].Data.Select(c => c.Name));
+        }
+
+        [Fact]
         public void GetDataSourceSchema_TableFilterNarrowsTheTables()
         {
             var extension = Server.Extension();
