@@ -128,7 +128,7 @@ namespace Tests
         [Fact]
         public void AmazonRedshift_ReadsTheTreeAndSearchesThroughTheCatalogViews()
         {
-            var extension = Server.Extension("AmazonRedshift", Server.ConnectionString("TEST_REDSHIFT"));
+            var extension = Server.Extension("AmazonRedshift", Server.Setting("TEST_REDSHIFT"));
             SchemaData tree = extension.GetDataSourceSchema(null, out string error);
             Assert.Equal(string.Empty, error);
             SchemaData tables = Child(Child(tree, "sales"), "Tables");

@@ -8,11 +8,11 @@ using BoldReports.Web;
 namespace Tests
 {
     /// <summary>
-    /// The test server that tests/run starts, and the objects the host hands to an extension.
+    /// The test servers that tests/run starts, and the objects the host hands to an extension.
     /// </summary>
     internal static class Server
     {
-        public static string ConnectionString(string name = "TEST_POSTGRESQL")
+        public static string Setting(string name = "TEST_POSTGRESQL")
         {
             return Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set: run the tests with tests/run");
         }
@@ -25,7 +25,7 @@ namespace Tests
                 ConnectionProperties = new ConnectionProperties
                 {
                     DataProvider = provider,
-                    ConnectionString = connectionString ?? ConnectionString(),
+                    ConnectionString = connectionString ?? Setting(),
                     UserName = "postgres",
                     Password = string.Empty,
                     CustomProperties = new Dictionary<string, string>(),
