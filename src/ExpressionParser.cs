@@ -340,6 +340,9 @@ namespace BoldReports.Data.PostgreSQL
                         int startIndex = funcStart + func.Length;
                         int funcEnd = this.GetFunctionEndIndex(startIndex, exp);
                         List<string> parameters = this.GetParameters(exp, startIndex, funcEnd - startIndex - 1);
+                        // The isnull and isnotnull passes run after this one and cannot reach into
+                        // the cut text, so an if's arguments get them here.
+                        parameters = funcName == "if" ? parameters?.ConvertAll(parameter => this.ParseConditionalExp(this.ParseConditionalExp(parameter, "isnull("), "isnotnull(")) : parameters;
                         // No brackets are kept around the code; the stored CASE text is inserted
                         // as it is.
                         string first = exp.Substring(0, funcStart) + expCode;

@@ -34,8 +34,9 @@ namespace BoldReports.Data.PostgreSQL
                 case PostgreSQLTypes.BigSerial:
                     return typeof(Int64);
                 case PostgreSQLTypes.Real:
-                case PostgreSQLTypes.Float:
                     return typeof(float);
+                // Plain "float" is double precision in PostgreSQL.
+                case PostgreSQLTypes.Float:
                 case PostgreSQLTypes.DoublePrecision:
                     return typeof(double);
                 case PostgreSQLTypes.Numeric:
@@ -43,12 +44,11 @@ namespace BoldReports.Data.PostgreSQL
                     return typeof(decimal);
                 case PostgreSQLTypes.Date:
                 case PostgreSQLTypes.TimeStampWithoutTimeZone:
+                // Plain "timestamp" is "timestamp without time zone" in PostgreSQL.
+                case PostgreSQLTypes.TimeStamp:
                     return typeof(DateTime);
                 case PostgreSQLTypes.TimeStampWithTimeZone:
                 case PostgreSQLTypes.TimeWithTimeZone:
-                // Plain "timestamp" is grouped with the zone-aware types and yields
-                // DateTimeOffset, while "timestamp without time zone" yields DateTime.
-                case PostgreSQLTypes.TimeStamp:
                     return typeof(DateTimeOffset);
                 case PostgreSQLTypes.Boolean:
                     return typeof(bool);

@@ -7,6 +7,9 @@ namespace BoldReports.Data.PostgreSQL
 {
     public class PostgreSQLQueryBuilder
     {
+        // Numeric and date filters also take these operators besides the join operators.
+        private static readonly string[] FilterOperators = { "<", ">", "<>", "Between", "Not Between" };
+
         public string BuildQuery(QueryBuilderDesignInfo queryInfo, Command command)
         {
             string queryBuilder = string.Empty;
@@ -22,6 +25,7 @@ namespace BoldReports.Data.PostgreSQL
                 queryBuilder += this.BuildExpClause(queryInfo, column.Length > 0);
                 queryBuilder += " FROM " + BuildFromClause(queryInfo);
                 queryBuilder += BuildWhereClause(queryInfo);
+                queryBuilder += this.BuildGroupByClause(queryInfo);
                 queryBuilder += queryInfo.IsPreview ? "\nLIMIT 100" : "";
             }
             else if (queryInfo.StoredProcedure != null)
@@ -75,7 +79,7 @@ namespace BoldReports.Data.PostgreSQL
                         != -1)
                     {
                         string exp2 = "\"" + this.GetSchemaName(table.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(table.Name) + "\"" + "." + "\"" + EscapeIdentifier(columnName.Name) + "\"";
-                        expString = expString.Replace(exp1, exp2);
+                        expString = expString.Replace(exp1, exp2, StringComparison.OrdinalIgnoreCase);
                     }
                 }
             }
@@ -95,7 +99,7 @@ namespace BoldReports.Data.PostgreSQL
                         string exp2 = expr[i].QueryExp;
                         if (expression.IndexOf(exp1, StringComparison.OrdinalIgnoreCase) != -1)
                         {
-                            expression = expression.Replace(exp1, exp2);
+                            expression = expression.Replace(exp1, exp2, StringComparison.OrdinalIgnoreCase);
                             expression = GetHierarchyExp(name, expression, expr);
                             return expression;
                         }
@@ -131,6 +135,32 @@ namespace BoldReports.Data.PostgreSQL
             }
 
             return column;
+        }
+
+        /// <summary>
+        /// Groups by the plain selected columns when another selected column is aggregated.
+        /// </summary>
+        public string BuildGroupByClause(QueryBuilderDesignInfo queryInfo)
+        {
+            List<string> plainColumns = new List<string>();
+            bool isAggregated = false;
+            foreach (var table in queryInfo.Tables)
+            {
+                foreach (var columnName in table.Columns.Where(column => column.IsSelected))
+                {
+                    string field = "\"" + this.GetSchemaName(table.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(table.Name) + "\"" + "." + "\"" + EscapeIdentifier(columnName.Name) + "\"";
+                    if (GetAggregateField(field, columnName.AggregateType) == field)
+                    {
+                        plainColumns.Add(field);
+                    }
+                    else
+                    {
+                        isAggregated = true;
+                    }
+                }
+            }
+
+            return isAggregated && plainColumns.Any() ? " GROUP BY " + string.Join(", ", plainColumns) : string.Empty;
         }
 
         public string BuildFromClause(QueryBuilderDesignInfo queryInfo)
@@ -241,25 +271,32 @@ namespace BoldReports.Data.PostgreSQL
                 {
                     QueryFilter item = queryInfo.Filters[i];
                     var conditionClause = !string.IsNullOrEmpty(queryInfo.Filters[i].Condition) && queryInfo.Filters[i].Condition.ToLower() == "or" ? " OR " : " AND ";
+                    string filterCondition = string.Empty;
                     if (item.DataType == "System.Int32" || item.DataType == "System.Int16" || item.DataType == "System.Int64" || item.DataType == "System.Double" || item.DataType == "System.Single" || item.DataType == "System.Decimal")
                     {
-                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + BuildDataFilter(item);
+                        filterCondition = BuildDataFilter(item);
                     }
                     else if (item.DataType == "System.Boolean")
                     {
-                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildBoolFilter(item);
+                        filterCondition = this.BuildBoolFilter(item);
                     }
                     else if (item.DataType == "System.String")
                     {
-                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildStringFilter(item);
+                        filterCondition = this.BuildStringFilter(item);
                     }
                     else if (item.DataType == "System.Guid")
                     {
-                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildGuidFilter(item);
+                        filterCondition = this.BuildGuidFilter(item);
                     }
                     else if (item.DataType == "System.DateTime" || item.DataType == "System.DateTimeOffset")
                     {
-                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + this.BuildDateFilter(item);
+                        filterCondition = this.BuildDateFilter(item);
+                    }
+
+                    // A filter that gives no condition, like one of an unknown type, is left out.
+                    if (filterCondition.Length > 0)
+                    {
+                        condition = condition + (condition.Length > 0 ? conditionClause : whereClause) + filterCondition;
                     }
                 }
 
@@ -338,16 +375,16 @@ namespace BoldReports.Data.PostgreSQL
                     field1 = "COUNT(" + field + ")";
                     break;
                 case "StDev":
-                    field1 = "STDEV(" + field + ")";
+                    field1 = "STDDEV_SAMP(" + field + ")";
                     break;
                 case "StDevP":
-                    field1 = "STDEVP(" + field + ")";
+                    field1 = "STDDEV_POP(" + field + ")";
                     break;
                 case "Var":
-                    field1 = "VAR(" + field + ")";
+                    field1 = "VAR_SAMP(" + field + ")";
                     break;
                 case "VarP":
-                    field1 = "VARP(" + field + ")";
+                    field1 = "VAR_POP(" + field + ")";
                     break;
                 case "SumDistinct":
                     field1 = "SUM(DISTINCT " + field + ")";
@@ -390,12 +427,12 @@ namespace BoldReports.Data.PostgreSQL
             return "Inner";
         }
 
-        private string GetValidOperator(string operatorType)
+        private string GetValidOperator(string operatorType, params string[] otherOperators)
         {
             HashSet<string> validOperators = new HashSet<string>() { "=", "!=", ">=", "<="
             };
 
-            if (validOperators.Contains(operatorType))
+            if (validOperators.Contains(operatorType) || otherOperators.Contains(operatorType))
             {
                 return operatorType;
             }
@@ -434,7 +471,7 @@ namespace BoldReports.Data.PostgreSQL
             object parameter1 = !filter.IsQueryParameter ? value1 : filter.ParameterName.Parameter1;
             object parameter2 = !filter.IsQueryParameter ? value2 : filter.ParameterName.Parameter2;
             object filterValue = filter.Operator == "Between" || filter.Operator == "Not Between" ? parameter1 + " AND " + parameter2 : parameter1;
-            string filterCondition = "(\"" + GetSchemaName(filter.TableInfo) + "\".\"" + GetTableName(filter.TableInfo) + "\".\"" + EscapeIdentifier(filter.Name) + "\"" + " " + filter.Operator + " " + filterValue + ")";
+            string filterCondition = "(\"" + GetSchemaName(filter.TableInfo) + "\".\"" + GetTableName(filter.TableInfo) + "\".\"" + EscapeIdentifier(filter.Name) + "\"" + " " + GetValidOperator(filter.Operator, FilterOperators) + " " + filterValue + ")";
             return filterCondition;
         }
 
@@ -495,7 +532,7 @@ namespace BoldReports.Data.PostgreSQL
             object parameter2 = !filter.IsQueryParameter ? value2 : filter.ParameterName.Parameter2;
             object filterValue = filter.Operator == "Between" || filter.Operator == "Not Between" ? parameter1 + " AND " + parameter2 : parameter1;
 
-            string filterCondition = "(\"" + GetSchemaName(filter.TableInfo) + "\".\"" + GetTableName(filter.TableInfo) + "\".\"" + EscapeIdentifier(filter.Name) + "\"" + " " + filter.Operator + " " + filterValue + ")";
+            string filterCondition = "(\"" + GetSchemaName(filter.TableInfo) + "\".\"" + GetTableName(filter.TableInfo) + "\".\"" + EscapeIdentifier(filter.Name) + "\"" + " " + GetValidOperator(filter.Operator, FilterOperators) + " " + filterValue + ")";
             return filterCondition;
         }
 

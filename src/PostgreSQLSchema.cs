@@ -695,10 +695,10 @@ namespace BoldReports.Data.PostgreSQL
 
 			// The terminating semicolon is part of both branches because no ORDER BY follows.
 			var condition = string.IsNullOrEmpty(schema) || string.IsNullOrEmpty(tableName) ? ";" : " AND kc.TABLE_SCHEMA = @schema AND kc.TABLE_NAME = @tableName;";
-			// Table_Key repeats the schema column. The join on kc.ORDINAL_POSITION =
+			// Table_Key is the constraint's name. The join on kc.ORDINAL_POSITION =
 			// rel.ORDINAL_POSITION pairs each column of a composite foreign key with the
 			// referenced column at the same position.
-			var query = "SELECT kc.TABLE_SCHEMA AS Table_Key, kc.TABLE_SCHEMA AS Table_Schema, kc.TABLE_NAME AS Table_Name, kc.COLUMN_NAME as Table_Field, rel.TABLE_SCHEMA AS Table_Rschema, rel.TABLE_NAME AS Table_Rname, rel.COLUMN_NAME AS Table_Rfield FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS tc JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE kc ON tc.CONSTRAINT_SCHEMA = kc.CONSTRAINT_SCHEMA AND tc.CONSTRAINT_NAME = kc.CONSTRAINT_NAME JOIN INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS rc ON tc.CONSTRAINT_SCHEMA = rc.CONSTRAINT_SCHEMA AND tc.CONSTRAINT_NAME = rc.CONSTRAINT_NAME JOIN information_schema.key_column_usage rel ON rc.UNIQUE_CONSTRAINT_SCHEMA = rel.CONSTRAINT_SCHEMA AND rc.UNIQUE_CONSTRAINT_NAME = rel.CONSTRAINT_NAME AND kc.ORDINAL_POSITION = rel.ORDINAL_POSITION WHERE tc.CONSTRAINT_TYPE = 'FOREIGN KEY'" + condition;
+			var query = "SELECT kc.CONSTRAINT_NAME AS Table_Key, kc.TABLE_SCHEMA AS Table_Schema, kc.TABLE_NAME AS Table_Name, kc.COLUMN_NAME as Table_Field, rel.TABLE_SCHEMA AS Table_Rschema, rel.TABLE_NAME AS Table_Rname, rel.COLUMN_NAME AS Table_Rfield FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS tc JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE kc ON tc.CONSTRAINT_SCHEMA = kc.CONSTRAINT_SCHEMA AND tc.CONSTRAINT_NAME = kc.CONSTRAINT_NAME JOIN INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS rc ON tc.CONSTRAINT_SCHEMA = rc.CONSTRAINT_SCHEMA AND tc.CONSTRAINT_NAME = rc.CONSTRAINT_NAME JOIN information_schema.key_column_usage rel ON rc.UNIQUE_CONSTRAINT_SCHEMA = rel.CONSTRAINT_SCHEMA AND rc.UNIQUE_CONSTRAINT_NAME = rel.CONSTRAINT_NAME AND kc.ORDINAL_POSITION = rel.ORDINAL_POSITION WHERE tc.CONSTRAINT_TYPE = 'FOREIGN KEY'" + condition;
 
 			return extension.GetTable(dbConnection, query, dbParams);
         }

@@ -47,7 +47,11 @@ namespace Tests
             var design = new QueryBuilderDesignInfo
             {
                 Tables = new List<QueryTable> { Table("customers", Column("id"), Column("name", "Customer")) },
-                Expressions = new List<Expression> { new Expression { Name = "Shout", QueryExp = "concat(upper([name(Customer)]), '!')" } },
+                Expressions = new List<Expression>
+                {
+                    new Expression { Name = "Shout", QueryExp = "concat(upper([name(Customer)]), '!')" },
+                    new Expression { Name = "Again", QueryExp = "[shout]" },
+                },
                 Filters = new List<QueryFilter> { Filter("customers", "city", "System.String", "=", "Paris") },
                 IsPreview = true,
             };
@@ -55,11 +59,16 @@ namespace Tests
             Assert.Equal(string.Empty, error);
             Assert.Contains("AS \"Customer\"", sql);
             Assert.EndsWith("LIMIT 100", sql);
-            Assert.Equal(new[] { "1|Anna|ANNA!", "2|Boris|BORIS!" }, Rows(extension, sql).OrderBy(r => r));
+            Assert.Equal(new[] { "1|Anna|ANNA!|ANNA!", "2|Boris|BORIS!|BORIS!" }, Rows(extension, sql).OrderBy(r => r));
 
             design = new QueryBuilderDesignInfo { Tables = new List<QueryTable> { Table("orders", Column("amount", "Total", "Sum"), Column("id", null, "Count")) } };
             sql = extension.GetCommandText(design, out error);
             Assert.Equal(new[] { "135.75|4" }, Rows(extension, sql));
+
+            design = new QueryBuilderDesignInfo { Tables = new List<QueryTable> { Table("orders", Column("customer_id"), Column("amount", null, "Sum")) } };
+            Assert.Equal(new[] { "1|30.50", "2|5.25", "3|100.00" }, Rows(extension, extension.GetCommandText(design, out error)).OrderBy(r => r));
+            design = new QueryBuilderDesignInfo { Tables = new List<QueryTable> { Table("orders", Column("amount", null, "StDev"), Column("amount", null, "StDevP"), Column("amount", null, "Var"), Column("amount", null, "VarP")) } };
+            Assert.Equal(new[] { "44.4627067514638234|38.5058335677855440|1976.9322916666666667|1482.6992187500000000" }, Rows(extension, extension.GetCommandText(design, out error)));
         }
 
         [Fact]
@@ -89,6 +98,11 @@ namespace Tests
             design.Joins[0].JoinFields[0].OperatorType = "; drop table x; --";
             Assert.Equal(string.Empty, extension.GetCommandText(design, out error));
             Assert.Equal("Invalid Operator Type: ; drop table x; --", error);
+
+            design.Joins[0].JoinFields[0].OperatorType = "=";
+            design.Filters[0].Operator = "Contains";
+            Assert.Equal(string.Empty, extension.GetCommandText(design, out error));
+            Assert.Equal("Invalid Operator Type: Contains", error);
         }
 
         [Fact]

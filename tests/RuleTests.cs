@@ -80,6 +80,7 @@ namespace Tests
             Assert.Equal("x", Evaluate("ifnull(NULL, 'x')"));
             Assert.Equal("true|false", Evaluate("concat(isnull(NULL), '|', isnotnull(NULL))"));
             Assert.Equal("inner", Evaluate("if(1 = 1, if(abs(-1) = 1, 'inner', 'no'), 'outer')"));
+            Assert.Equal("none|true", Evaluate("concat(if(isnull(NULL) = 'true', 'none', 'some'), '|', if(1 = 1, isnotnull(1), 'no'))"));
             Assert.StartsWith("Invalid Arguments in", Assert.Single(Errors("if(1, 2)")));
             Assert.Throws<Exception>(() => new ExpressionParser().ParseExpression("abs(1"));
         }
@@ -91,9 +92,9 @@ namespace Tests
             {
                 ["\"char\""] = typeof(string), ["char"] = typeof(string), ["character varying"] = typeof(string), ["name"] = typeof(string),
                 ["smallint"] = typeof(short), ["int"] = typeof(int), ["serial"] = typeof(int), ["bigint"] = typeof(long),
-                ["real"] = typeof(float), ["double"] = typeof(double), ["numeric"] = typeof(decimal), ["decimal"] = typeof(decimal),
+                ["real"] = typeof(float), ["float"] = typeof(double), ["double"] = typeof(double), ["numeric"] = typeof(decimal), ["decimal"] = typeof(decimal),
                 ["date"] = typeof(DateTime), ["timestamp without time zone"] = typeof(DateTime),
-                ["timestamp with time zone"] = typeof(DateTimeOffset), ["timestamp"] = typeof(DateTimeOffset),
+                ["timestamp with time zone"] = typeof(DateTimeOffset), ["timestamp"] = typeof(DateTime),
                 ["boolean"] = typeof(bool), ["uuid"] = typeof(Guid), ["TEXT"] = typeof(object), ["json"] = typeof(object),
             };
             foreach (var pair in expected)
@@ -157,6 +158,7 @@ namespace Tests
             Assert.Equal(new[] { "1", "2" }, Ids("customers", "city", "System.String", "Contains", "ari"));
             Assert.Equal(new[] { "3" }, Ids("customers", "city", "System.String", "Not Contains", "ari"));
             Assert.Equal(new[] { "1" }, Ids("customers", "name", "System.String", "=", "Anna"));
+            Assert.Equal(new[] { "1", "2", "3" }, Ids("customers", "name", "System.String", "Like", "A"));
             Assert.Equal(new[] { "2" }, Ids("customers", "token", "System.Guid", "=", "b1eebc99-9c0b-4ef8-bb6d-6bb9bd380a22"));
             Assert.Equal(new[] { "1" }, Ids("customers", "token", "System.Guid", "Starts With", "A0EE"));
             Assert.Equal(new[] { "1", "2" }, Ids("customers", "token", "System.Guid", "Contains", "9c0b"));
