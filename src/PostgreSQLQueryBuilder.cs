@@ -96,7 +96,8 @@ namespace BoldReports.Data.PostgreSQL
                     if (expr[i].Name != name)
                     {
                         string exp1 = "[" + expr[i].Name + "]";
-                        string exp2 = expr[i].QueryExp;
+                        // The referred expression keeps its own precedence inside the one that refers to it.
+                        string exp2 = "(" + expr[i].QueryExp + ")";
                         if (expression.IndexOf(exp1, StringComparison.OrdinalIgnoreCase) != -1)
                         {
                             expression = expression.Replace(exp1, exp2, StringComparison.OrdinalIgnoreCase);

@@ -51,6 +51,8 @@ namespace Tests
                 {
                     new Expression { Name = "Shout", QueryExp = "concat(upper([name(Customer)]), '!')" },
                     new Expression { Name = "Again", QueryExp = "[shout]" },
+                    new Expression { Name = "Next", QueryExp = "[id] + 1" },
+                    new Expression { Name = "Twice", QueryExp = "[next] * 2" },
                 },
                 Filters = new List<QueryFilter> { Filter("customers", "city", "System.String", "=", "Paris") },
                 IsPreview = true,
@@ -59,7 +61,7 @@ namespace Tests
             Assert.Equal(string.Empty, error);
             Assert.Contains("AS \"Customer\"", sql);
             Assert.EndsWith("LIMIT 100", sql);
-            Assert.Equal(new[] { "1|Anna|ANNA!|ANNA!", "2|Boris|BORIS!|BORIS!" }, Rows(extension, sql).OrderBy(r => r));
+            Assert.Equal(new[] { "1|Anna|ANNA!|ANNA!|2|4", "2|Boris|BORIS!|BORIS!|3|6" }, Rows(extension, sql).OrderBy(r => r));
 
             design = new QueryBuilderDesignInfo { Tables = new List<QueryTable> { Table("orders", Column("amount", "Total", "Sum"), Column("id", null, "Count")) } };
             sql = extension.GetCommandText(design, out error);
