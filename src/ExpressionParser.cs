@@ -8,13 +8,13 @@ namespace BoldReports.Data.PostgreSQL
     internal class ExpressionParser
     {
         private string expression;
-        private Dictionary<string, string> revfnctions;
+        private Dictionary<string, string> codeReplacements;
         private List<string> expErrors;
         private Random random;
 
         public ExpressionParser()
         {
-            this.revfnctions = new Dictionary<string, string>();
+            this.codeReplacements = new Dictionary<string, string>();
             this.expErrors = new List<string>();
             this.random = new Random();
         }
@@ -22,7 +22,7 @@ namespace BoldReports.Data.PostgreSQL
         /// <summary>
         /// Translates one expression and returns the SQL text. Argument errors do not stop
         /// translation: text is still returned, and the problems are read afterwards through
-        /// GetParsorErrors. Unbalanced brackets after a recognised function name throw instead.
+        /// GetParserErrors. Unbalanced brackets after a recognised function name throw instead.
         /// Fields hold per-call state, so one instance must not parse two expressions at the same
         /// time.
         /// </summary>
@@ -33,7 +33,7 @@ namespace BoldReports.Data.PostgreSQL
             // this one. The error list is a new instance, so a list handed out earlier keeps its
             // old contents.
             this.expErrors = new List<string>();
-            this.revfnctions = new Dictionary<string, string>();
+            this.codeReplacements = new Dictionary<string, string>();
             // Date calls are rewritten first and conditional calls last. Conditional calls are cut
             // out of the text into stored CASE strings, so the other passes must already have
             // rewritten anything inside them.
@@ -45,7 +45,7 @@ namespace BoldReports.Data.PostgreSQL
             // stored last first. A CASE string stored late can contain codes stored earlier, such
             // as an inner if or an abs call. Those codes only appear in the text once the outer
             // code has been replaced.
-            foreach (KeyValuePair<string, string> fn in this.revfnctions.Reverse())
+            foreach (KeyValuePair<string, string> fn in this.codeReplacements.Reverse())
             {
                 if (fn.Value != null)
                 {
@@ -63,7 +63,7 @@ namespace BoldReports.Data.PostgreSQL
         /// Returns the live list for the most recent ParseExpression call. It is empty if that call
         /// found no problem.
         /// </summary>
-        public List<string> GetParsorErrors()
+        public List<string> GetParserErrors()
         {
             return this.expErrors;
         }
@@ -347,7 +347,7 @@ namespace BoldReports.Data.PostgreSQL
                         // as it is.
                         string first = exp.Substring(0, funcStart) + expCode;
                         string last = exp.Substring(funcEnd);
-                        this.revfnctions[expCode] = this.GetCondExp(funcName, parameters);
+                        this.codeReplacements[expCode] = this.GetCondExp(funcName, parameters);
                         exp = first + last;
                     }
                 }
@@ -563,21 +563,21 @@ namespace BoldReports.Data.PostgreSQL
                 return null;
             }
 
-            int parathcount = 0;
-            bool isInsideSringQoutes = false;
+            int parenthesisCount = 0;
+            bool isInsideStringQuotes = false;
             int i = 0;
             int prevParamEnd = 0;
             List<string> paramList = new List<string>();
             for (; i < str.Length; i++)
             {
-                if (!isInsideSringQoutes && str[i] == ')')
+                if (!isInsideStringQuotes && str[i] == ')')
                 {
-                    parathcount--;
+                    parenthesisCount--;
                 }
 
-                if (!isInsideSringQoutes && str[i] == '(')
+                if (!isInsideStringQuotes && str[i] == '(')
                 {
-                    parathcount++;
+                    parenthesisCount++;
                 }
 
                 // A quote preceded by a backslash neither opens nor closes a string.
@@ -585,11 +585,11 @@ namespace BoldReports.Data.PostgreSQL
                 {
                     if (i == 0 || str[i - 1] != '\\')
                     {
-                        isInsideSringQoutes = !isInsideSringQoutes;
+                        isInsideStringQuotes = !isInsideStringQuotes;
                     }
                 }
 
-                if (!isInsideSringQoutes && parathcount == 0 && str[i] == ',')
+                if (!isInsideStringQuotes && parenthesisCount == 0 && str[i] == ',')
                 {
                     paramList.Add(str.Substring(prevParamEnd, i - prevParamEnd));
                     prevParamEnd = i + 1;
@@ -610,9 +610,9 @@ namespace BoldReports.Data.PostgreSQL
         {
             int funcEnd = startIndex;
             // Starts at 1 because the opening bracket sits just before startIndex.
-            int parathcount = 1;
-            bool isInsideStringQoutes = false;
-            while (parathcount > 0)
+            int parenthesisCount = 1;
+            bool isInsideStringQuotes = false;
+            while (parenthesisCount > 0)
             {
                 // Running off the end means the call is never closed. This exception is not caught
                 // in this class and leaves ParseExpression.
@@ -621,21 +621,21 @@ namespace BoldReports.Data.PostgreSQL
                     throw new Exception("Invalid Expression");
                 }
 
-                if (!isInsideStringQoutes && expression[funcEnd] == ')')
+                if (!isInsideStringQuotes && expression[funcEnd] == ')')
                 {
-                    parathcount--;
+                    parenthesisCount--;
                 }
 
-                if (!isInsideStringQoutes && expression[funcEnd] == '(')
+                if (!isInsideStringQuotes && expression[funcEnd] == '(')
                 {
-                    parathcount++;
+                    parenthesisCount++;
                 }
 
                 if (expression[funcEnd] == '\'')
                 {
                     if (funcEnd == 0 || expression[funcEnd - 1] != '\\')
                     {
-                        isInsideStringQoutes = !isInsideStringQoutes;
+                        isInsideStringQuotes = !isInsideStringQuotes;
                     }
                 }
 
@@ -678,13 +678,13 @@ namespace BoldReports.Data.PostgreSQL
         /// </summary>
         private void UpdateKeyVal(string key, string val)
         {
-            if (this.revfnctions.ContainsKey(key))
+            if (this.codeReplacements.ContainsKey(key))
             {
-                this.revfnctions[key] = val;
+                this.codeReplacements[key] = val;
             }
             else
             {
-                this.revfnctions.Add(key, val);
+                this.codeReplacements.Add(key, val);
             }
         }
 
@@ -1152,7 +1152,7 @@ namespace BoldReports.Data.PostgreSQL
                             // Each datename call has its own code, so the name set here is stored
                             // for this call only. An unsupported part keeps the name already
                             // stored.
-                            this.revfnctions[expCode] = string.IsNullOrEmpty(expVal) ? this.revfnctions[expCode] : expVal;
+                            this.codeReplacements[expCode] = string.IsNullOrEmpty(expVal) ? this.codeReplacements[expCode] : expVal;
                         }
                         else
                         {

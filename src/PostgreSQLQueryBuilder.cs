@@ -57,7 +57,7 @@ namespace BoldReports.Data.PostgreSQL
             expString = GetHierarchyExp(expName, expString, queryInfo.Expressions);
             ExpressionParser expressionParser = new ExpressionParser();
             expString = expressionParser.ParseExpression(expString);
-            var errorList = expressionParser.GetParsorErrors();
+            var errorList = expressionParser.GetParserErrors();
             if (errorList != null && errorList.Any())
             {
                 throw new Exception(string.Join(",", errorList.ToArray()));

@@ -17,7 +17,7 @@ namespace Tests
         {
             var parser = new ExpressionParser();
             string sql = parser.ParseExpression(formula);
-            Assert.Empty(parser.GetParsorErrors());
+            Assert.Empty(parser.GetParserErrors());
             var extension = Server.Extension();
             extension.Command.Text = "SELECT (" + sql + ")::text AS value";
             var table = (DataTable)extension.GetData(out string error);
@@ -29,7 +29,7 @@ namespace Tests
         {
             var parser = new ExpressionParser();
             parser.ParseExpression(formula);
-            return parser.GetParsorErrors();
+            return parser.GetParserErrors();
         }
 
         [Fact]
