@@ -614,7 +614,7 @@ namespace BoldReports.Data.PostgreSQL
         /// <returns>Returns the left-out table relation</returns>
         public List<Joiner> ValidateTableRelations(List<Joiner> Joins, out string error)
         {
-            List<Joiner> validJoinList = new List<Joiner>();
+            List<Joiner> leftOutJoins = new List<Joiner>();
             try
             {
                 error = string.Empty;
@@ -624,30 +624,30 @@ namespace BoldReports.Data.PostgreSQL
                 {
                     // A join is returned when it shares no table with any other join, that is,
                     // when it is isolated from the rest.
-                    for (int Joincount = Joins.Count - 1; Joincount >= 0; Joincount--)
+                    for (int joinCount = Joins.Count - 1; joinCount >= 0; joinCount--)
                     {
-                        bool IsValidJoiner = false;
+                        bool isConnected = false;
                         for (int counter = 0; counter < Joins.Count; counter++)
                         {
-                            if (Joincount != counter)
+                            if (joinCount != counter)
                             {
-                                if (Joins[Joincount].LeftTable == Joins[counter].LeftTable ||
-                                   Joins[Joincount].LeftTable == Joins[counter].RightTable ||
-                                   Joins[Joincount].RightTable == Joins[counter].LeftTable ||
-                                   Joins[Joincount].RightTable == Joins[counter].RightTable)
+                                if (Joins[joinCount].LeftTable == Joins[counter].LeftTable ||
+                                   Joins[joinCount].LeftTable == Joins[counter].RightTable ||
+                                   Joins[joinCount].RightTable == Joins[counter].LeftTable ||
+                                   Joins[joinCount].RightTable == Joins[counter].RightTable)
                                 {
-                                    IsValidJoiner = true;
+                                    isConnected = true;
                                     break;
                                 }
                             }
                         }
-                        if (!IsValidJoiner)
+                        if (!isConnected)
                         {
-                            validJoinList.Add(Joins[Joincount]);
+                            leftOutJoins.Add(Joins[joinCount]);
                         }
                     }
                 }
-                return validJoinList;
+                return leftOutJoins;
             }
             catch (Exception exception)
             {
@@ -655,7 +655,7 @@ namespace BoldReports.Data.PostgreSQL
                 PostgreSQLLogHandler.LogError(Helper?.Logger, exception.Message, exception, System.Reflection.MethodBase.GetCurrentMethod(), ErrorType.Report);
             }
 
-            return validJoinList;
+            return leftOutJoins;
         }
 
         /// <summary>
@@ -951,13 +951,13 @@ namespace BoldReports.Data.PostgreSQL
 
         private int GetDataFetchLimitPerBatch()
         {
-            int _dataFetchLimitPerBatch = 100;
+            int defaultLimitPerBatch = 100;
             if (CustomProperties != null && CustomProperties.TryGetValue("DataFetchLimitPerBatch", out object fetchLimit))
             {
                 // A value that does not parse keeps the default 100.
-                return int.TryParse(fetchLimit?.ToString(), out int parsedLimit) ? parsedLimit : _dataFetchLimitPerBatch;
+                return int.TryParse(fetchLimit?.ToString(), out int parsedLimit) ? parsedLimit : defaultLimitPerBatch;
             }
-            return _dataFetchLimitPerBatch;
+            return defaultLimitPerBatch;
         }
 
         /// <summary>
@@ -1325,7 +1325,7 @@ namespace BoldReports.Data.PostgreSQL
 
         private string GenerateSortingFields(QueryBuilderModel queryBuilderModel)
         {
-            var sortingField = string.Join(",", queryBuilderModel.GroupExpressions.Select(temp => temp.SortField));
+            var sortingField = string.Join(",", queryBuilderModel.GroupExpressions.Select(groupExpression => groupExpression.SortField));
             return sortingField;
         }
 

@@ -69,17 +69,17 @@ namespace BoldReports.Data.PostgreSQL
                 for (int j = 0; j < table.Columns.Count; j++)
                 {
                     var columnName = table.Columns[j];
-                    string exp1 = "[" + columnName.Name + "]";
+                    string placeholder = "[" + columnName.Name + "]";
                     if (!string.IsNullOrEmpty(columnName.AliasName) && columnName.AliasName.Length > 0)
                     {
-                        exp1 = "[" + columnName.Name + "(" + columnName.AliasName + ")]";
+                        placeholder = "[" + columnName.Name + "(" + columnName.AliasName + ")]";
                     }
 
-                    if (!string.IsNullOrEmpty(expString) && expString.IndexOf(exp1, StringComparison.OrdinalIgnoreCase)
+                    if (!string.IsNullOrEmpty(expString) && expString.IndexOf(placeholder, StringComparison.OrdinalIgnoreCase)
                         != -1)
                     {
-                        string exp2 = "\"" + this.GetSchemaName(table.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(table.Name) + "\"" + "." + "\"" + EscapeIdentifier(columnName.Name) + "\"";
-                        expString = expString.Replace(exp1, exp2, StringComparison.OrdinalIgnoreCase);
+                        string columnReference = "\"" + this.GetSchemaName(table.TableInfo) + "\"" + "." + "\"" + EscapeIdentifier(table.Name) + "\"" + "." + "\"" + EscapeIdentifier(columnName.Name) + "\"";
+                        expString = expString.Replace(placeholder, columnReference, StringComparison.OrdinalIgnoreCase);
                     }
                 }
             }
@@ -95,12 +95,12 @@ namespace BoldReports.Data.PostgreSQL
                 {
                     if (expr[i].Name != name)
                     {
-                        string exp1 = "[" + expr[i].Name + "]";
+                        string placeholder = "[" + expr[i].Name + "]";
                         // The referred expression keeps its own precedence inside the one that refers to it.
-                        string exp2 = "(" + expr[i].QueryExp + ")";
-                        if (expression.IndexOf(exp1, StringComparison.OrdinalIgnoreCase) != -1)
+                        string referredExp = "(" + expr[i].QueryExp + ")";
+                        if (expression.IndexOf(placeholder, StringComparison.OrdinalIgnoreCase) != -1)
                         {
-                            expression = expression.Replace(exp1, exp2, StringComparison.OrdinalIgnoreCase);
+                            expression = expression.Replace(placeholder, referredExp, StringComparison.OrdinalIgnoreCase);
                             expression = GetHierarchyExp(name, expression, expr);
                             return expression;
                         }
@@ -357,57 +357,57 @@ namespace BoldReports.Data.PostgreSQL
 
         private string GetAggregateField(string field, string aggregation)
         {
-            string field1 = string.Empty;
+            string aggregateField = string.Empty;
             switch (aggregation)
             {
                 case "Sum":
-                    field1 = "SUM(" + field + ")";
+                    aggregateField = "SUM(" + field + ")";
                     break;
                 case "Avg":
-                    field1 = "AVG(" + field + ")";
+                    aggregateField = "AVG(" + field + ")";
                     break;
                 case "Min":
-                    field1 = "MIN(" + field + ")";
+                    aggregateField = "MIN(" + field + ")";
                     break;
                 case "Max":
-                    field1 = "MAX(" + field + ")";
+                    aggregateField = "MAX(" + field + ")";
                     break;
                 case "Count":
-                    field1 = "COUNT(" + field + ")";
+                    aggregateField = "COUNT(" + field + ")";
                     break;
                 case "StDev":
-                    field1 = "STDDEV_SAMP(" + field + ")";
+                    aggregateField = "STDDEV_SAMP(" + field + ")";
                     break;
                 case "StDevP":
-                    field1 = "STDDEV_POP(" + field + ")";
+                    aggregateField = "STDDEV_POP(" + field + ")";
                     break;
                 case "Var":
-                    field1 = "VAR_SAMP(" + field + ")";
+                    aggregateField = "VAR_SAMP(" + field + ")";
                     break;
                 case "VarP":
-                    field1 = "VAR_POP(" + field + ")";
+                    aggregateField = "VAR_POP(" + field + ")";
                     break;
                 case "SumDistinct":
-                    field1 = "SUM(DISTINCT " + field + ")";
+                    aggregateField = "SUM(DISTINCT " + field + ")";
                     break;
                 case "AvgDistinct":
-                    field1 = "AVG(DISTINCT " + field + ")";
+                    aggregateField = "AVG(DISTINCT " + field + ")";
                     break;
                 case "MinDistinct":
-                    field1 = "MIN(DISTINCT " + field + ")";
+                    aggregateField = "MIN(DISTINCT " + field + ")";
                     break;
                 case "MaxDistinct":
-                    field1 = "MAX(DISTINCT " + field + ")";
+                    aggregateField = "MAX(DISTINCT " + field + ")";
                     break;
                 case "CountDistinct":
-                    field1 = "COUNT(DISTINCT " + field + ")";
+                    aggregateField = "COUNT(DISTINCT " + field + ")";
                     break;
                 default:
-                    field1 = field;
+                    aggregateField = field;
                     break;
             }
 
-            return field1;
+            return aggregateField;
         }
 
         private string GetJoinType(JoinType joinType)

@@ -62,9 +62,9 @@ namespace BoldReports.Data.PostgreSQL
 
             // The tunnel is opened first because the connection string is built from it, and the
             // nested usings dispose the connection before the tunnel it runs through.
-            using (SSHConnection sSHTunnel = new SSHConnection(extension.ConnectionProperties.SSHConnectionSettings, extension.GetHostDetails(extension.ConnectionProperties.ConnectionString)))
+            using (SSHConnection sshTunnel = new SSHConnection(extension.ConnectionProperties.SSHConnectionSettings, extension.GetHostDetails(extension.ConnectionProperties.ConnectionString)))
             {
-                using (NpgsqlConnection sqlConnection = new NpgsqlConnection(extension.GetConnectionString(sSHTunnel)))
+                using (NpgsqlConnection sqlConnection = new NpgsqlConnection(extension.GetConnectionString(sshTunnel)))
                 {
                     switch (requestType)
                     {
@@ -263,7 +263,7 @@ namespace BoldReports.Data.PostgreSQL
             var columnData = GetColumns(schema, schemaName, nodeName);
 
             // Data is set to null instead of an empty list when no columns match.
-            var item1 = new SchemaData()
+            var tableItem = new SchemaData()
             {
                 Name = nodeName,
                 SchemaType = requestType,
@@ -273,13 +273,13 @@ namespace BoldReports.Data.PostgreSQL
 
             // The node is wrapped in a list only because UpdateColumnKeys works on a list of table
             // nodes.
-            data.Add(item1);
+            data.Add(tableItem);
 
             // This must run after the columns are built, because it marks key flags on the column
             // nodes that already exist.
             UpdateColumnKeys(schema, data, schemaName);
 
-            return item1;
+            return tableItem;
 
         }
 
@@ -497,9 +497,9 @@ namespace BoldReports.Data.PostgreSQL
         {
             var schema = new Dictionary<string, DataTable>();
             dbName = string.Empty;
-            using (SSHConnection sSHTunnel = new SSHConnection(extension.ConnectionProperties.SSHConnectionSettings, extension.GetHostDetails(extension.ConnectionProperties.ConnectionString)))
+            using (SSHConnection sshTunnel = new SSHConnection(extension.ConnectionProperties.SSHConnectionSettings, extension.GetHostDetails(extension.ConnectionProperties.ConnectionString)))
             {
-                using (NpgsqlConnection sqlConnection = new NpgsqlConnection(extension.GetConnectionString(sSHTunnel)))
+                using (NpgsqlConnection sqlConnection = new NpgsqlConnection(extension.GetConnectionString(sshTunnel)))
                 {
                     var databaseName = sqlConnection.Database;
 
@@ -554,8 +554,8 @@ namespace BoldReports.Data.PostgreSQL
             };
             // TableFilter is a comma-separated custom property. Each entry becomes a LIKE
             // condition on the lowercased table name, and the entries are joined with OR.
-            var schemaFilter = ExtensionUtil.GetCustomProperty("TableFilter", extension.ConnectionProperties);
-            var tableFilter = string.IsNullOrEmpty(schemaFilter) ? string.Empty : " (" + this.GetFilterQuery("LOWER(Table_Name)", schemaFilter.ToLower(), dbParams) + ")";
+            var tableFilterText = ExtensionUtil.GetCustomProperty("TableFilter", extension.ConnectionProperties);
+            var tableFilter = string.IsNullOrEmpty(tableFilterText) ? string.Empty : " (" + this.GetFilterQuery("LOWER(Table_Name)", tableFilterText.ToLower(), dbParams) + ")";
             // With no schema, only the TableFilter condition applies. With neither a schema nor a
             // filter, every base table is returned.
             var schemaFilterQuery = string.IsNullOrEmpty(schema) ? tableFilter : " Table_Schema = @schema"
@@ -733,9 +733,9 @@ namespace BoldReports.Data.PostgreSQL
                 if (schemaDataInfo.ContainsKey("FilterText") && schemaDataInfo["FilterText"] != null)
                 {
                     var filterText = schemaDataInfo["FilterText"];
-                    using (SSHConnection sSHTunnel = new SSHConnection(extension.ConnectionProperties.SSHConnectionSettings, extension.GetHostDetails(extension.ConnectionProperties.ConnectionString)))
+                    using (SSHConnection sshTunnel = new SSHConnection(extension.ConnectionProperties.SSHConnectionSettings, extension.GetHostDetails(extension.ConnectionProperties.ConnectionString)))
                     {
-                        using (NpgsqlConnection sqlConnection = new NpgsqlConnection(extension.GetConnectionString(sSHTunnel)))
+                        using (NpgsqlConnection sqlConnection = new NpgsqlConnection(extension.GetConnectionString(sshTunnel)))
                         {
                             var schema = GetSchemas(sqlConnection, extension);
 
@@ -807,7 +807,7 @@ namespace BoldReports.Data.PostgreSQL
         /// <returns></returns>
         private DataTable GetFilteredTable(NpgsqlConnection dbConnection, PostgreSQLData extension, string filterText)
         {
-            var schemaFilter = ExtensionUtil.GetCustomProperty("TableFilter", extension.ConnectionProperties);
+            var tableFilterText = ExtensionUtil.GetCustomProperty("TableFilter", extension.ConnectionProperties);
             // The search text is lowercased to match the LOWER() calls in the query, which makes
             // the search ignore case.
             var searchContent = filterText?.ToLower() ?? string.Empty;
@@ -817,7 +817,7 @@ namespace BoldReports.Data.PostgreSQL
             };
             // The TableFilter custom property still applies during search, so a search cannot
             // reveal tables that the filter hides.
-            var tableFilter = string.IsNullOrEmpty(schemaFilter) ? string.Empty : " AND (" + this.GetFilterQuery("LOWER(Table_Name)", schemaFilter.ToLower(), dbParams) + ")";
+            var tableFilter = string.IsNullOrEmpty(tableFilterText) ? string.Empty : " AND (" + this.GetFilterQuery("LOWER(Table_Name)", tableFilterText.ToLower(), dbParams) + ")";
             // Matches tables whose name contains the text but whose schema name does not. Schemas
             // that match are handled by name in GetFilteredSchema.
             var condition = " LOWER(Table_Schema) NOT LIKE '%' || @searchContent || '%'" +
