@@ -404,7 +404,7 @@ namespace BoldReports.Data.PostgreSQL
                 {
                     if (finalparamstringVal[i] != '\'')
                     {
-                        paramstringVal += finalparamstringVal[i].ToString();
+                        paramstringVal += finalparamstringVal[i];
                     }
                 }
             }
@@ -651,7 +651,7 @@ namespace BoldReports.Data.PostgreSQL
             string sourceChars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
             for (int i = 0; i < 5; i++)
             {
-                str += sourceChars[this.random.Next(sourceChars.Length)].ToString();
+                str += sourceChars[this.random.Next(sourceChars.Length)];
             }
 
             return "@" + str + "@";
@@ -669,8 +669,7 @@ namespace BoldReports.Data.PostgreSQL
                 return source;
             }
 
-            source = source.Trim().Substring(0, index);
-            return source;
+            return source.Trim().Substring(0, index);
         }
 
         /// <summary>
@@ -711,8 +710,7 @@ namespace BoldReports.Data.PostgreSQL
         /// </summary>
         private string UpdateNumberFuncName(string funcName)
         {
-            string newFuncName = funcName;
-            return newFuncName;
+            return funcName;
         }
 
         /// <summary>

@@ -122,7 +122,7 @@ namespace BoldReports.Data.PostgreSQL
             {
                 // A trailing semicolon is removed so the appended "; User ID=" does not produce an
                 // empty key-value pair.
-                connectionString = connectionString.TrimEnd(new[] { ';' });
+                connectionString = connectionString.TrimEnd(';');
             }
 
             // Credentials are appended when either the user name or the password is set, so an
@@ -188,7 +188,7 @@ namespace BoldReports.Data.PostgreSQL
                 // Trailing semicolons are stripped first so the appended LIMIT stays part of the
                 // same statement; "SELECT * FROM t;" with limit 11 becomes "SELECT * FROM t LIMIT
                 // 11".
-                query = $"{query.TrimEnd(new[] { ';' })} LIMIT {limit}";
+                query = $"{query.TrimEnd(';')} LIMIT {limit}";
                 isLimit = true;
             }
             
@@ -369,8 +369,7 @@ namespace BoldReports.Data.PostgreSQL
                         }
                         else if (paramValue is Guid)
                         {
-                            Guid guidValue = (Guid)paramValue;
-                            command.Parameters.Add(parameterName, NpgsqlDbType.Uuid).Value = guidValue;
+                            command.Parameters.Add(parameterName, NpgsqlDbType.Uuid).Value = paramValue;
                         }
                         else if (paramValue is string stringValue && Guid.TryParse(stringValue, out Guid parsedGuidValue))
                         {
@@ -672,13 +671,11 @@ namespace BoldReports.Data.PostgreSQL
                 error = string.Empty;
                 List<string> tableNames = joinerInfo.TableNames;
                 string removingTable = joinerInfo.TableName;
-                List<Joiner> joinList = new List<Joiner>();
-                joinList = joinerInfo.Joins;
+                List<Joiner> joinList = joinerInfo.Joins;
                 List<string> independentTables = new List<string>();
-                List<Joiner> dependentJoiners = new List<Joiner>();
                 // First the joins that do not touch the removed table are collected; tables still
                 // named in them stay connected.
-                dependentJoiners = this.DeleteTableNodes(joinList, removingTable, false);
+                List<Joiner> dependentJoiners = this.DeleteTableNodes(joinList, removingTable, false);
                 for (int Count = 0; Count < tableNames.Count; Count++)
                 {
                     string tableName = tableNames[Count];
@@ -882,8 +879,7 @@ namespace BoldReports.Data.PostgreSQL
                         // The connection is opened here because GetTableOnDemand runs the command
                         // without opening it.
                         npgSqlConnection.Open();
-                        var result = GetTableOnDemand(npgSqlConnection, this.Command.Text, batchStartRowNumber, maxRowsPerBatch);
-                        return result;
+                        return GetTableOnDemand(npgSqlConnection, this.Command.Text, batchStartRowNumber, maxRowsPerBatch);
                     }
                 }
             }
@@ -974,9 +970,7 @@ namespace BoldReports.Data.PostgreSQL
                 {
                     using (NpgsqlConnection npgSqlConnection = new NpgsqlConnection(GetConnectionString(sshConnection)))
                     {
-                        var result = this.GetTable(npgSqlConnection, this.Command.Text);
-
-                        return result;
+                        return this.GetTable(npgSqlConnection, this.Command.Text);
                     }
                 }
             }
@@ -1325,8 +1319,7 @@ namespace BoldReports.Data.PostgreSQL
 
         private string GenerateSortingFields(QueryBuilderModel queryBuilderModel)
         {
-            var sortingField = string.Join(",", queryBuilderModel.GroupExpressions.Select(groupExpression => groupExpression.SortField));
-            return sortingField;
+            return string.Join(",", queryBuilderModel.GroupExpressions.Select(groupExpression => groupExpression.SortField));
         }
 
         #endregion
