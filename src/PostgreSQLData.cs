@@ -154,7 +154,7 @@ namespace BoldReports.Data.PostgreSQL
         {
             NpgsqlConnectionStringBuilder npgSqlConnectionStringBuilder = new NpgsqlConnectionStringBuilder(connectionString);
             // Port 5432 is used when the connection string sets no port (Port is 0).
-            string port = "5432";
+            string port = NpgsqlConnection.DefaultPort.ToString();
             string server = npgSqlConnectionStringBuilder.Host;
             if (npgSqlConnectionStringBuilder.Port != 0)
             {
